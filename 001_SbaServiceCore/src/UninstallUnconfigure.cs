@@ -28,7 +28,7 @@ namespace SbaServiceCore
 			// No plug-in is touched unless the token passes the admin login check. On failure the
 			// error code goes back to the caller as an int.
 			Consts.ErrorCodes errorCode = AdminSettings.AdminUserSettings.IsLoginValid(loginToken);
-			if (errorCode != Consts.ErrorCodes.NoError)
+			if (errorCode != Consts.ErrorCodes.Success)
 			{
 				return (int)errorCode;
 			}

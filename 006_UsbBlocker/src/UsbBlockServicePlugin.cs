@@ -26,7 +26,7 @@ namespace UsbBlocker
 
         public UsbBlockServicePlugin()
         {
-            State = PluginState.Startup;
+            State = PluginState.Loaded;
             _hosts = new List<ServiceHost>();
         }
 
@@ -49,12 +49,12 @@ namespace UsbBlocker
                     // stay open.
                     host.Open();
                 }
-                State = PluginState.Started;
+                State = PluginState.Running;
             }
             catch (System.Exception ex)
             {
                 Logger.WriteDebug("Error starting UsbBlocker Service", ex);
-                State = PluginState.Failed;
+                State = PluginState.Error;
             }
         }
         public void Stop()
@@ -76,7 +76,7 @@ namespace UsbBlocker
             catch (System.Exception ex)
             {
                 Logger.WriteDebug("Error stopping UsbBlocker Service", ex);
-                State = PluginState.Failed;
+                State = PluginState.Error;
             }
         }
 

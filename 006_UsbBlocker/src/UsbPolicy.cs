@@ -90,7 +90,7 @@ namespace UsbBlocker
                 return true;
 
             // Unknown-class devices are blocked as soon as any one category is blocked.
-            if (deviceClassId == UsbInstanceInfoData.DeviceClassId.Unknown && !None)
+            if (deviceClassId == UsbInstanceInfoData.DeviceClassId.NotDefinedClsid && !None)
                 return true;
 
             // Classes not listed above are never blocked by policy.

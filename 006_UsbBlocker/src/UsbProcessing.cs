@@ -409,8 +409,8 @@ namespace UsbBlocker
                     // Recorded so that a later allow can tell which devices this service disabled.
                     _usbBlockingData.BlockedDevices.Add(device.Device.DeviceInstanceId);
                 }
-                Logger.WriteInfo(LocalizedMessagesId.UsbDeviceBlocked, device.Device.DeviceName,
-                    device.Device.DeviceInstanceId);
+                Logger.WriteInfo(LocalizedMessagesId.UsbBlocker_DeviceBlocked,
+                    new object[] { device.Device.DeviceName, device.Device.DeviceInstanceId });
                 if (!alertBlockedDevice)
                 {
                     return;
@@ -424,7 +424,7 @@ namespace UsbBlocker
                     DeviceBlockedEvent(this, new DeviceBlockedEventArgs { BlockedDevice = device.Device });
                 }
                 
-                EventWebSocketData sendEvent = new EventWebSocketData(EventWebSocketData.EventType.USBDeviceBlocked, Serializer.SerializeToJson(device.Device));
+                EventWebSocketData sendEvent = new EventWebSocketData(EventWebSocketData.EventType.UsbBlocked, Serializer.SerializeToJson(device.Device));
                 _eventSocket.SendEvent(sendEvent);
 
             }

@@ -1,5 +1,5 @@
 using System.Runtime.Serialization;
-using SbaCommon.Consts;
+using static SbaCommon.Consts;
 
 namespace SbaServiceCore.AdminSettings
 {
@@ -26,7 +26,7 @@ namespace SbaServiceCore.AdminSettings
 
         public AdminCallResponse(string loginToken)
         {
-            StatusCode = (int) ErrorCodes.Ok;
+            StatusCode = (int) ErrorCodes.Success;
             LoginToken = loginToken;
         }
     }

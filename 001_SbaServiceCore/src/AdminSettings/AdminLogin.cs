@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Intel.Services.Security.Helpers;
 using SbaCommon;
-using SbaCommon.Consts;
+using static SbaCommon.Consts;
 
 namespace SbaServiceCore.AdminSettings
 {
@@ -23,11 +23,10 @@ namespace SbaServiceCore.AdminSettings
             _serviceDataFile = serviceDataFile;
             _throttling = throttling;
 
-            // The setting below effectively disables the PBKDF2 password processing and forces
-            // the system to use PBKDF1.
+            // An 8-byte salt and 8000 rounds of the processor's own iterated, salted SHA256 hash.
             PasswordProcessor.Initialize();
-            PasswordProcessor.ConfigurePasswordProcessor(minIterations: 8, iterationsRange: 8000,
-                algorithm: HashAlgorithmType.PBKDF1);
+            PasswordProcessor.ConfigurePasswordProcessor(saltByteLength: 8, hashIterationCount: 8000,
+                hashAlgorithm: HashAlgorithmType.SHA256);
             try
             {
                 var loadedString = _serviceDataFile.Load(ServiceDataElementName);
@@ -58,11 +57,11 @@ namespace SbaServiceCore.AdminSettings
         {
             if (_adminSettingsData.Configured)
             {
-                return new AdminCallResponse(ErrorCodes.ServiceAccessDenied);
+                return new AdminCallResponse(ErrorCodes.AlreadyConfigured);
             }
             if (!ValidInputParams(passwordHash, securityQuestionAnswers))
             {
-                return new AdminCallResponse(ErrorCodes.ArgumentValidationFailed);
+                return new AdminCallResponse(ErrorCodes.InvalidInput);
             }
             SavePasswordData(passwordHash, securityQuestionAnswers);
             var loginToken = LoginTokenManager.Instance.GenerateLoginToken();
@@ -78,7 +77,7 @@ namespace SbaServiceCore.AdminSettings
             }
             if (!ValidInputParams(oldPasswordHash, newPasswordHash, securityQuestionAnswers))
             {
-                return new AdminCallResponse(ErrorCodes.ArgumentValidationFailed);
+                return new AdminCallResponse(ErrorCodes.InvalidInput);
             }
             if (_throttling.CurrentlyThrottled)
             {
@@ -87,7 +86,7 @@ namespace SbaServiceCore.AdminSettings
             if (!ValidatePassword(oldPasswordHash))
             {
                 _throttling.IncrementInvalidCount();
-                return new AdminCallResponse(ErrorCodes.WrongCredentials);
+                return new AdminCallResponse(ErrorCodes.LoginInvalid);
             }
             if (string.IsNullOrEmpty(newPasswordHash))
             {
@@ -108,7 +107,7 @@ namespace SbaServiceCore.AdminSettings
             }
             if (!ValidInputParams(newPasswordHash, securityQuestionAnswers))
             {
-                return new AdminCallResponse(ErrorCodes.ArgumentValidationFailed);
+                return new AdminCallResponse(ErrorCodes.InvalidInput);
             }
             if (_throttling.CurrentlyThrottled)
             {
@@ -117,7 +116,7 @@ namespace SbaServiceCore.AdminSettings
             if (!ValidateInputSecurityQuestionsMatch(securityQuestionAnswers))
             {
                 _throttling.IncrementInvalidCount();
-                return new AdminCallResponse(ErrorCodes.WrongCredentials);
+                return new AdminCallResponse(ErrorCodes.LoginInvalid);
             }
             SavePasswordData(newPasswordHash, securityQuestionAnswers);
             _throttling.ResetAttemptCount();
@@ -134,7 +133,7 @@ namespace SbaServiceCore.AdminSettings
             }
             if (string.IsNullOrEmpty(passwordHashOrToken))
             {
-                return new AdminCallResponse(ErrorCodes.ArgumentValidationFailed);
+                return new AdminCallResponse(ErrorCodes.InvalidInput);
             }
             if (_throttling.CurrentlyThrottled)
             {
@@ -162,7 +161,7 @@ namespace SbaServiceCore.AdminSettings
                 }
             }
             _throttling.IncrementInvalidCount();
-            return new AdminCallResponse(ErrorCodes.WrongCredentials);
+            return new AdminCallResponse(ErrorCodes.LoginInvalid);
         }
 
         public int Logout(string loginToken)
@@ -173,10 +172,10 @@ namespace SbaServiceCore.AdminSettings
             }
             if (string.IsNullOrEmpty(loginToken))
             {
-                return (int)ErrorCodes.ArgumentValidationFailed;
+                return (int)ErrorCodes.InvalidInput;
             }
             LoginTokenManager.Instance.InvalidateToken(loginToken);
-            return (int) ErrorCodes.Ok;
+            return (int) ErrorCodes.Success;
         }
 
         private void SavePasswordData(string passwordHash, SecurityQuestionAnswer[] securityQuestionAnswers)

@@ -5,7 +5,7 @@ using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using Intel.Services.Security.Helpers;
 using SbaCommon;
-using SbaCommon.Consts;
+using static SbaCommon.Consts;
 
 namespace SbaServiceCore.AdminSettings
 {

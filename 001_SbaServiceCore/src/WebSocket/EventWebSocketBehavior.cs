@@ -1,6 +1,7 @@
 using SbaCommon;
 using WebSocketSharp;
 using WebSocketSharp.Server;
+using Logger = SbaCommon.Logger;
 
 namespace SbaServiceCore.WebSocket
 {
