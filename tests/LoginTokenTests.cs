@@ -44,9 +44,14 @@ namespace SbaTests
                     Assert.Equal((int)ErrorCodes.Success, _service.Admin.Login(token).StatusCode);
 
                     string message;
-                    Assert.True(received.TryTake(out message, TimeSpan.FromSeconds(10)));
-                    EventWebSocketData expired = ServiceFixture.ReadEvent(message);
-                    Assert.Equal("LoginExpired", expired.Type);
+                    EventWebSocketData expired = null;
+                    while (expired == null && received.TryTake(out message, TimeSpan.FromSeconds(10)))
+                    {
+                        EventWebSocketData data = ServiceFixture.ReadEvent(message);
+                        expired = data.Type == "LoginExpired" ? data : null;
+                    }
+
+                    Assert.NotNull(expired);
                     Assert.Equal(token, expired.Payload);
                     Assert.Equal((int)ErrorCodes.LoginInvalid, _service.Admin.Login(token).StatusCode);
                 }

@@ -8,7 +8,9 @@ using System.Text;
 using SbaCommon;
 using SbaCommon.Localization;
 using SbaServiceCore.AdminSettings;
+using Microsoft.Win32;
 using SbaServiceCore.WebSocket;
+using UsbBlocker;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -37,10 +39,15 @@ namespace SbaTests
 
     /// <summary>
     /// The service's singletons as the service builds them, over an empty data file, with the
-    /// admin password set up once. The data file is removed and the websocket stopped at the end.
+    /// admin password set up once, an empty device store for the USB stand-ins and the USBSTOR
+    /// service key. All of it is removed and the websocket stopped at the end.
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
+        public const string UsbStorKey = @"SYSTEM\CurrentControlSet\Services\USBSTOR";
+
+        public static readonly string DeviceStorePath = Path.Combine(Path.GetTempPath(), "sba-devices-" + Guid.NewGuid().ToString("N") + ".txt");
+
         public static readonly string DataFilePath = Path.Combine(Consts.SbaProgramDataFolder,
             LocalizedUtils.GetMessage(NonLocalizedMessagesId.ServiceDataFileName));
 
@@ -55,9 +62,19 @@ namespace SbaTests
             {
                 File.Delete(DataFilePath);
             }
+            File.WriteAllText(DeviceStorePath, string.Empty);
+            Environment.SetEnvironmentVariable("STUB_USB_DEVICES", DeviceStorePath);
+            using (RegistryKey usbStor = Registry.LocalMachine.CreateSubKey(UsbStorKey))
+            {
+                usbStor.SetValue("Start", 3);
+            }
+
             Admin = (IAdminUserSettings)AdminUserSettings.CreateServiceHost(false).SingletonInstance;
             SetUpResponse = Admin.SetAdminPassword(PasswordHash, Answers("blue", "paris", "rex"));
+            Usb = (IUsbBlocking)UsbBlocking.CreateServiceHost(false).SingletonInstance;
         }
+
+        public readonly IUsbBlocking Usb;
 
         public static string Hash(string text)
         {
@@ -98,6 +115,8 @@ namespace SbaTests
         public void Dispose()
         {
             EventWebSocket.StopWebSocketServer();
+            Registry.LocalMachine.DeleteSubKeyTree(UsbStorKey, false);
+            File.Delete(DeviceStorePath);
             if (File.Exists(DataFilePath))
             {
                 File.Delete(DataFilePath);
