@@ -100,6 +100,8 @@ namespace SbaTests
                 PasswordPolicyEnforcerResult prefixIgnored = PasswordPolicyEnforcer.ValidatePassword(
                     "xxsmith".ToSecureString(), "DOMsmith".ToSecureString());
                 Assert.False(prefixIgnored.DisallowUsernamePolicySuccess);
+                Assert.False(PasswordPolicyEnforcer.ValidatePassword("smsmith".ToSecureString(), "DOMsmith".ToSecureString()).DisallowUsernamePolicySuccess);
+                Assert.True(PasswordPolicyEnforcer.ValidatePassword("Pa55!smi".ToSecureString(), "DOMsmith".ToSecureString()).DisallowUsernamePolicySuccess);
                 Assert.True(PasswordPolicyEnforcer.ValidatePassword("has spac".ToSecureString(), "DOMsmith".ToSecureString()).ValidationSuccess);
                 Assert.False(PasswordPolicyEnforcer.ValidatePassword("waytoolong".ToSecureString(), "DOMsmith".ToSecureString()).MaxLengthPolicySuccess);
                 Assert.Throws<PasswordPolicyEnforcerException>(

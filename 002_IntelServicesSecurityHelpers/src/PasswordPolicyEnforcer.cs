@@ -346,8 +346,9 @@ namespace Intel.Services.Security.Helpers
                 }
 
                 bool foundMatch = false;
-                // A mismatch resets j to 0 and moves i on by one byte. The outer loop stops as
-                // soon as foundMatch is still true after an inner pass.
+                // A mismatch resets j to 0 and moves i to one byte past where the partial match
+                // began. The outer loop stops as soon as foundMatch is still true after an inner
+                // pass; only a match of the whole username counts.
                 UInt32 i = 0, j = 0;
                 while(i < passwordBytes.Length)
                 {
@@ -366,7 +367,7 @@ namespace Intel.Services.Security.Helpers
                         }
                         else
                         {
-                            i += 1;
+                            i = i - j + 1;
                             j = 0;
                             foundMatch = false;
                             break;
@@ -380,7 +381,7 @@ namespace Intel.Services.Security.Helpers
                 }
                 // Wipe the copied username bytes before returning.
                 Array.Clear(modifiedUsernameBytes, 0, modifiedUsernameBytes.Length);
-                return !foundMatch;
+                return !(foundMatch && j == modifiedUsernameBytes.Length);
             }
             else
             {
