@@ -64,6 +64,7 @@ namespace SbaTests
                 service.StandardInput.WriteLine();
                 Assert.True(Repository.WaitForLine(lines, LocalizedUtils.GetMessage(LocalizedMessagesId.SbaService_Stopped),
                     seen, TimeSpan.FromSeconds(30)), string.Join("\n", seen));
+                Assert.Contains(seen, line => line.Contains("Stopping UsbBlocker."));
                 Assert.True(service.WaitForExit(30000));
             }
             finally
