@@ -45,7 +45,7 @@ namespace UsbBlocker
                 {
                     Logger.WriteDebug(
                         string.Format("Opening Usbblocker component: {0}", host.Description.ConfigurationName));
-                    // If any host fails to open, State becomes Failed and hosts already opened
+                    // If any host fails to open, State becomes Error and hosts already opened
                     // stay open.
                     host.Open();
                 }
