@@ -130,6 +130,13 @@ namespace SbaTests
                 Assert.NotEmpty(catalog.Parts);
                 Assert.All(catalog.Parts, part => Assert.StartsWith("SbaTests.", part.ToString()));
                 Assert.Contains(catalog.Parts, part => part.ToString() == typeof(ExportedTestPlugin).FullName);
+
+                // The same assembly with one byte of its DOS stub changed still carries the key.
+                string tampered = Directory.CreateDirectory(Path.Combine(folder, "tampered")).FullName;
+                byte[] image = File.ReadAllBytes(Path.Combine(here, "SbaTests.dll"));
+                image[0x4E] ^= 0x20;
+                File.WriteAllBytes(Path.Combine(tampered, "SbaTests.dll"), image);
+                Assert.Empty(new StrongNameCatalog(tampered).Parts);
             }
             finally
             {
