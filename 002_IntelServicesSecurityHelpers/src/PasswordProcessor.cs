@@ -238,8 +238,14 @@ namespace Intel.Services.Security.Helpers
             }
             finally
             {
-                Array.Clear(passwordBytes, 0, passwordBytes.Length);
-                Array.Clear(saltBytes, 0, saltBytes.Length);
+                if (passwordBytes != null)
+                {
+                    Array.Clear(passwordBytes, 0, passwordBytes.Length);
+                }
+                if (saltBytes != null)
+                {
+                    Array.Clear(saltBytes, 0, saltBytes.Length);
+                }
             }
 
             return hashedEncodedPasswordStr;
@@ -485,12 +491,8 @@ namespace Intel.Services.Security.Helpers
         private static Byte[] StorePasswordSaltBytes(Byte[] saltedHashedPasswordBytes, Byte[] saltBytes)
         {   
             #region Input Validation (to ensure we are large enough to store salt bytes in spaced intervals)
-            // Snapshot salt length
-            UInt32 localSaltLen = _defaultSaltByteLen;
-            lock (_configLockObject)
-            {
-                localSaltLen = _saltByteLength;
-            }
+            // The salt's own length, so a reconfiguration since it was generated cannot change it
+            UInt32 localSaltLen = (UInt32)saltBytes.Length;
 
             if (saltedHashedPasswordBytes.Length < localSaltLen)
             {

@@ -127,14 +127,20 @@ namespace Intel.Services.Security.Helpers
                 Byte[] outputValArray = null;
 
                 // determine length.
-                // 2 * number of chars is read; the bytes from the first null on are trimmed below
+                // Up to 2 bytes per char (double-byte code pages); only the bytes before the
+                // terminating null are copied, so nothing past the unmanaged string is read.
                 UInt32 unmanagedStrByteLen = (UInt32) (secureString.Length << 1);
 
                 if (unmanagedStrByteLen > 0)
                 {
                     // Marshal bytes
                     outputValArray = new Byte[unmanagedStrByteLen];
-                    Marshal.Copy(unmanagedPtr, outputValArray, 0, (int)(unmanagedStrByteLen));
+                    int ansiByteLen = 0;
+                    while (ansiByteLen < unmanagedStrByteLen && Marshal.ReadByte(unmanagedPtr, ansiByteLen) != 0)
+                    {
+                        ++ansiByteLen;
+                    }
+                    Marshal.Copy(unmanagedPtr, outputValArray, 0, ansiByteLen);
                 }
                 else
                 {
