@@ -82,11 +82,11 @@ namespace SbaTests
         }
 
         [Fact]
-        public void CompanionRollsBackOnlyTheUpdateManagerItInstalledWhenTheApplicationFails()
+        public void CompanionRollsBackTheUpdateManagerAndReportsTheApplicationsFailure()
         {
             Record("Sba4.msi");
 
-            Assert.Equal(0, Run("003_CompanionInstaller", "RenraRel.exe", "-silent"));
+            Assert.Equal(1603 & 0xFF, Run("003_CompanionInstaller", "RenraRel.exe", "-silent"));
 
             Assert.Equal(new[] { "Sba4.msi" }, Installed());
             Assert.False(Directory.Exists(Path.Combine(_temp, "SBACompanionTemp")));
@@ -133,6 +133,29 @@ namespace SbaTests
 
             Assert.Equal(new[] { "Sba3_1", "Sba4.msi" }, Installed());
             Assert.Contains("-s", File.ReadAllText(Path.Combine(_state, "Sba3_1")));
+        }
+
+        [Fact]
+        public void OemInstallerRemoves31AndReportsTheFailureWhenTheApplicationFails()
+        {
+            Record("Sba4.msi");
+            // Program Files is the empty path under Mono, so the 3.1 uninstaller is looked up
+            // under the installer's working folder.
+            string installed = Path.Combine(Repository.Output("004_OEMInstaller"), "Intel");
+            string uninstaller = Path.Combine(installed, "Intel(R) Small Business Advantage", "uninstall", "Setup.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(uninstaller));
+            File.WriteAllText(uninstaller, "#!/bin/sh\nrm \"$STUB_MSI_STATE/Sba3_1\"\n");
+            Process.Start("chmod", "+x \"" + uninstaller + "\"").WaitForExit();
+            try
+            {
+                Assert.Equal(1603 & 0xFF, Run("004_OEMInstaller", "EldaRia.exe", "-3.1 -silent"));
+
+                Assert.Equal(new[] { "Sba4.msi" }, Installed());
+            }
+            finally
+            {
+                Directory.Delete(installed, true);
+            }
         }
     }
 }

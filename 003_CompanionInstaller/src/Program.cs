@@ -68,7 +68,7 @@ namespace Companion_Installer {
                 // With -log the temp folder and its setup.log are kept for inspection; without it
                 // the whole extraction folder is deleted recursively.
                 if(_logFlag) {
-                    _writer.Close();
+                    _writer?.Close();
                 }
                 else {
                     if(Directory.Exists(ExtractDir)) {
@@ -145,9 +145,9 @@ namespace Companion_Installer {
             retVal = Install4();
             if(retVal != Success) {
                 Console.WriteLine("SBA 4.0 failed to install!");
-                // The returned code becomes the uninstall result, so a successful rollback reports
-                // 0 even though the application failed to install.
-                retVal = UninstallIum();
+                // The update manager is rolled back, and the application's failure code is what
+                // the installer returns.
+                UninstallIum();
             }
             return retVal;
         }
@@ -172,12 +172,13 @@ namespace Companion_Installer {
                     arguments.Append(" /quiet");
                 }
                 startinfo.Arguments = arguments.ToString();
-                Process process = Process.Start(startinfo);
-                if(process == null) {
-                    throw new Exception("Error creating " + filename + " install process");
+                using(Process process = Process.Start(startinfo)) {
+                    if(process == null) {
+                        throw new Exception("Error creating " + filename + " install process");
+                    }
+                    process.WaitForExit();
+                    return process.ExitCode;
                 }
-                process.WaitForExit();
-                return process.ExitCode;
             }
             catch(Exception) {
                // Any failure to extract or launch collapses to -1, which is distinct from every

@@ -124,7 +124,7 @@ namespace OEM_Installer
                 // it the whole folder and anything left in it is deleted.
                 if (_logFlag)
                 {
-                    _writer.Close();
+                    _writer?.Close();
                 }
                 else if(Directory.Exists(ExtractDir))
                 {
@@ -231,9 +231,9 @@ namespace OEM_Installer
             if (0 != exitCode)
             {
                 Console.WriteLine("SBA 4.0 failed to install; Uninstalling SBA 3.1 then exiting!");
-                // A failed 4.0 install is answered by removing 3.1, so the returned code is the
-                // uninstaller's. An uninstall that succeeds returns 0 even though 4.0 failed.
-                exitCode = UninstallSBA3_1();
+                // A failed 4.0 install is answered by removing 3.1; the returned code stays the
+                // 4.0 install's.
+                UninstallSBA3_1();
             }
             return exitCode;
         }
