@@ -260,14 +260,15 @@ namespace OEM_Installer
                 File.WriteAllBytes(file, fileData);
                 procStart.Arguments = startArguments;
 
-                var exeProcess = Process.Start(procStart);
-
-                if (null == exeProcess)
+                using (var exeProcess = Process.Start(procStart))
                 {
-                    throw new Exception("Error creating " + filename + " install process");
+                    if (null == exeProcess)
+                    {
+                        throw new Exception("Error creating " + filename + " install process");
+                    }
+                    exeProcess.WaitForExit();
+                    return exeProcess.ExitCode;
                 }
-                exeProcess.WaitForExit();
-                return exeProcess.ExitCode;
             }
             catch (Exception)
             {
@@ -359,11 +360,13 @@ namespace OEM_Installer
             };
 
             Log("Uninstalling SBA 3.1");
-            var exeProcess = Process.Start(startInfo);
-            if (null != exeProcess)
+            using (var exeProcess = Process.Start(startInfo))
             {
-                exeProcess.WaitForExit();
-                exitCode = exeProcess.ExitCode;
+                if (null != exeProcess)
+                {
+                    exeProcess.WaitForExit();
+                    exitCode = exeProcess.ExitCode;
+                }
             }
             Log("Uninstall SBA 3.1 Returned Code: " + exitCode);
             return exitCode;
