@@ -71,10 +71,15 @@ namespace SbaTests
 
             Admin = (IAdminUserSettings)AdminUserSettings.CreateServiceHost(false).SingletonInstance;
             SetUpResponse = Admin.SetAdminPassword(PasswordHash, Answers("blue", "paris", "rex"));
-            Usb = (IUsbBlocking)UsbBlocking.CreateServiceHost(false).SingletonInstance;
         }
 
-        public readonly IUsbBlocking Usb;
+        /// <summary>
+        /// The instance the USB host factory serves now; a stopped plugin releases it.
+        /// </summary>
+        public IUsbBlocking Usb
+        {
+            get { return (IUsbBlocking)UsbBlocking.CreateServiceHost(false).SingletonInstance; }
+        }
 
         public static string Hash(string text)
         {

@@ -123,6 +123,27 @@ namespace SbaTests
         }
 
         [Fact]
+        public void AStoppedPluginUnconfiguresAndStartsBlockingAgain()
+        {
+            var plugin = new UsbBlockServicePlugin();
+            plugin.Start(false);
+            plugin.Stop();
+
+            plugin.Unconfigure(_token);
+            Assert.True(_service.Usb.GetPolicy().None);
+
+            plugin.Start(false);
+            try
+            {
+                PlugStorageInUnderStoragePolicy();
+            }
+            finally
+            {
+                plugin.Stop();
+            }
+        }
+
+        [Fact]
         public void AllowOnceEnablesTheDeviceUntilItIsUnplugged()
         {
             PlugStorageInUnderStoragePolicy();

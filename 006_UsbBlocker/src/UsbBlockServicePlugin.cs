@@ -10,7 +10,8 @@ namespace UsbBlocker
     public class UsbBlockServicePlugin : IServicePlugin
     {
         /// <summary>
-        /// Holds every host created by Start so Stop can close each of them.
+        /// Holds every host created by Start so Stop can close each of them; Stop empties it, so a
+        /// later Start builds new hosts.
         /// </summary>
         private readonly List<ServiceHost> _hosts;
 
@@ -66,8 +67,17 @@ namespace UsbBlocker
                     Logger.WriteDebug(
                         string.Format("Closing SBA service component: {0}", host.Description.ConfigurationName));
 
-                    host.Close();
+                    // A host that faulted, or failed to open, can only be aborted.
+                    if (host.State == CommunicationState.Faulted)
+                    {
+                        host.Abort();
+                    }
+                    else
+                    {
+                        host.Close();
+                    }
                 }
+                _hosts.Clear();
                 // Disposed only after the hosts are closed, so no request can reach a stopped
                 // processor.
                 UsbBlocking.ReleaseSingletonServiceHost();

@@ -20,7 +20,7 @@ namespace UsbBlocker
     {
         /// <summary>
         /// Created lazily by GetInstance and shared by all four hosts; ReleaseSingletonServiceHost
-        /// disposes it but leaves this field set.
+        /// disposes it and clears this field, so the next GetInstance builds and starts a new one.
         /// </summary>
         private static UsbBlocking _usbBlocking;
 
@@ -63,7 +63,8 @@ namespace UsbBlocker
 
         public static void ReleaseSingletonServiceHost()
         {
-            _usbBlocking.Dispose();
+            _usbBlocking?.Dispose();
+            _usbBlocking = null;
         }
 
         public override void DisposeManaged()
@@ -213,41 +214,57 @@ namespace UsbBlocker
             // Each duplex client gets one callback channel; a client that connects twice is
             // registered only once.
             IDeviceBlockedNotification callback = OperationContext.Current.GetCallbackChannel<IDeviceBlockedNotification>();
-            if (!Callbacks.Contains(callback))
+            lock (Callbacks)
             {
-                Callbacks.Add(callback);
+                if (!Callbacks.Contains(callback))
+                {
+                    Callbacks.Add(callback);
+                }
             }
         }
 
         public void Disconnect()
         {
             IDeviceBlockedNotification callback = OperationContext.Current.GetCallbackChannel<IDeviceBlockedNotification>();
-            if (Callbacks.Contains(callback))
+            lock (Callbacks)
             {
-                Callbacks.Remove(callback);
+                if (Callbacks.Contains(callback))
+                {
+                    Callbacks.Remove(callback);
+                }
             }
         }
 
         private void OnDeviceBlocked(object sender, UsbProcessing.DeviceBlockedEventArgs args)
         {
-            // Iterates a snapshot because the loop removes entries from the shared list it reads.
-            IDeviceBlockedNotification[] callbacksCopy = Callbacks.ToArray();
-            foreach (IDeviceBlockedNotification callback in callbacksCopy
-                    .Where(callback => (((ICommunicationObject)callback).State != CommunicationState.Opened)))
+            lock (Callbacks)
             {
-                // Channels that are no longer open, such as closed or faulted clients, are dropped
-                // before notifying so a dead client is never called.
-                Callbacks.Remove(callback);
+                // Iterates a snapshot because the loop removes entries from the shared list it reads.
+                IDeviceBlockedNotification[] callbacksCopy = Callbacks.ToArray();
+                foreach (IDeviceBlockedNotification callback in callbacksCopy
+                        .Where(callback => (((ICommunicationObject)callback).State != CommunicationState.Opened)))
+                {
+                    // Channels that are no longer open, such as closed or faulted clients, are dropped
+                    // before notifying so a dead client is never called.
+                    Callbacks.Remove(callback);
+                }
+
+                Action<IDeviceBlockedNotification> deviceBlockedCallback = callback =>
+                {
+                    try
+                    {
+                        callback.OnDeviceBlocked(args.BlockedDevice);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A client that closes or faults after the check above is skipped, so the
+                        // others are still notified.
+                        Logger.WriteDebug("Error notifying a client of a blocked device", ex);
+                    }
+                };
+
+                Callbacks.ForEach(deviceBlockedCallback);
             }
-
-            Action<IDeviceBlockedNotification> deviceBlockedCallback = callback =>
-            {
-                callback.OnDeviceBlocked(args.BlockedDevice);
-            };
-
-            // A callback that throws here stops the remaining clients from being notified and the
-            // exception propagates to the event raiser.
-            Callbacks.ForEach(deviceBlockedCallback);
         }
     }
 }

@@ -15,6 +15,12 @@ namespace UsbBlocker
         private IDeviceBlockedNotificationContract _channel;
         private readonly object _channelLock = new object();
 
+        /// <summary>
+        /// Set while the fault handler replaces the channel, so the fault of a replacement that
+        /// cannot connect does not start another reconnect.
+        /// </summary>
+        private bool _reconnecting;
+
         public UsbBlockingProxy(IDeviceBlockedNotification callback)
         {
             _channelFactory = new DuplexChannelFactory<IDeviceBlockedNotificationContract>(new InstanceContext(callback),
@@ -215,14 +221,27 @@ namespace UsbBlocker
 
         /// <summary>
         /// Replaces a faulted notification channel with a new connected one; if reconnecting
-        /// throws, the exception leaves this handler.
+        /// fails, it is logged and the new channel is left faulted, with no further retry.
         /// </summary>
         private void HelloComplexProxyFaulted(object sender, EventArgs e)
         {
             lock (_channelLock)
             {
-                ((ICommunicationObject)_channel).Abort();
-                CreateChannel();
+                if (_reconnecting) return;
+                _reconnecting = true;
+                try
+                {
+                    ((ICommunicationObject)_channel).Abort();
+                    CreateChannel();
+                }
+                catch (Exception ex)
+                {
+                    Logger.WriteDebug("Error reconnecting to the blocked device notifications", ex);
+                }
+                finally
+                {
+                    _reconnecting = false;
+                }
             }
         }
     }

@@ -39,7 +39,7 @@ namespace UsbBlocker
 
         private readonly IEventWebSocket _eventSocket;
         /// <summary>
-        /// Guards only the BlockedDevices list, which the scan thread changes outside
+        /// Guards the BlockedDevices list; every change to it is also made under
         /// _criticalSectionBlock.
         /// </summary>
         private readonly object _blockedDeviceLock = new object();
@@ -138,9 +138,7 @@ namespace UsbBlocker
             // while it is still alive.
             using (UsbScannedDevices scannedDevices = _deviceHandler.ScanUsbDeviceList())
             {
-                // Select is lazy and runs only after scannedDevices has been disposed, when the
-                // caller enumerates the result.
-                return scannedDevices.Devices.Select(usbInstanceInfoData => usbInstanceInfoData.Device);
+                return scannedDevices.Devices.Select(usbInstanceInfoData => usbInstanceInfoData.Device).ToList();
             }
         }
 
@@ -301,8 +299,8 @@ namespace UsbBlocker
         }
 
         /// <summary>
-        /// The scan runs on its own thread and outlives the caller's lock, so it takes no lock
-        /// itself apart from _blockedDeviceLock.
+        /// The scan runs on its own thread and outlives the caller's lock, so it takes
+        /// _criticalSectionBlock itself once the caller has let it go.
         /// </summary>
         private void ScanUsbDevcies()
         {
@@ -319,18 +317,22 @@ namespace UsbBlocker
 
         public void ScanUsbDevicesThread()
         { 
-            // Service states are applied before and after the device pass, and the device pass
-            // itself can start and stop services.
-            _serviceStateHandler.ChangeDevicesServicesState(_usbBlockingData.Policy);
-            using (UsbScannedDevices scannedDevices = _deviceHandler.ScanUsbDeviceList())
+            // The allow lists and the data it saves change only under this lock.
+            lock (_criticalSectionBlock)
             {
-                foreach (UsbInstanceInfoData device in scannedDevices.Devices)
+                // Service states are applied before and after the device pass, and the device pass
+                // itself can start and stop services.
+                _serviceStateHandler.ChangeDevicesServicesState(_usbBlockingData.Policy);
+                using (UsbScannedDevices scannedDevices = _deviceHandler.ScanUsbDeviceList())
                 {
-                    DispostionUsbDevice(device, false);
+                    foreach (UsbInstanceInfoData device in scannedDevices.Devices)
+                    {
+                        DispostionUsbDevice(device, false);
+                    }
                 }
+                _serviceStateHandler.ChangeDevicesServicesState(_usbBlockingData.Policy);
+                SaveData();
             }
-            _serviceStateHandler.ChangeDevicesServicesState(_usbBlockingData.Policy);
-            SaveData();
         }
 
         private void DispostionUsbDevice(UsbInstanceInfoData device, bool alertBlockedDevice)
@@ -551,8 +553,8 @@ namespace UsbBlocker
 
         private void SaveData()
         {
-            // Not serialized under a lock; the scan thread can call this while other calls change
-            // the data.
+            // Every caller holds _criticalSectionBlock, so the data cannot change while it is
+            // serialized.
             string serializedData = SbaCommon.Serializer.SerializeXmlElement(_usbBlockingData);
 
             _serviceDataFile.Save(ServiceDataElementName, serializedData);

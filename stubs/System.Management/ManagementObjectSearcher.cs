@@ -20,7 +20,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>
+    public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDisposable
     {
         private readonly List<ManagementBaseObject> _objects;
 
@@ -38,13 +38,17 @@ namespace System.Management
         {
             return GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
     /// Answers "select * from Win32_USBControllerDevice": one association for each connected
     /// device in the store, its "Dependent" naming the device's Win32_PnPEntity.
     /// </summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private const string UsbControllerDeviceClass = "Win32_USBControllerDevice";
 
@@ -69,6 +73,10 @@ namespace System.Management
                     { "Dependent", ManagementObject.PathOf(device.Id) }
                 }))
                 .ToList());
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

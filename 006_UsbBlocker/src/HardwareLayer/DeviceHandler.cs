@@ -60,6 +60,8 @@ namespace UsbBlocker.HardwareLayer
                 }
             }
 
+            objectCollection.Dispose();
+            objectSearcher.Dispose();
             return devices;
         }
 
@@ -324,6 +326,7 @@ namespace UsbBlocker.HardwareLayer
             Marshal.StructureToPtr(pParams, ptrToPropertyParams, true);
 
             NativeMethods.SetupDiSetClassInstallParams(usbDev, ref devInfoData, ptrToPropertyParams, Marshal.SizeOf(typeof(NativeMethods.SP_PROPCHANGE_PARAMS)));
+            Marshal.FreeHGlobal(ptrToPropertyParams);
 
             return NativeMethods.SetupDiChangeState(usbDev, ref devInfoData);
         }

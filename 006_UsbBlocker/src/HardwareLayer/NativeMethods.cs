@@ -28,13 +28,13 @@ namespace UsbBlocker.HardwareLayer
         [DllImport("setupapi.dll")]
         internal static extern int CM_Request_Device_Eject(uint devInst, out PNP_VETO_TYPE pVetoType, StringBuilder pszVetoName, int ulNameLength, int ulFlags);
         /// <summary>
-        /// Members take implicit values from 0 upward and must stay in this order, because the
-        /// native veto code is read straight into this enum.
+        /// The native veto code is read straight into this enum: TypeUnknown is 0, as is Ok, and
+        /// the members after it take 1 upward, so they must stay in this order.
         /// </summary>
         internal enum PNP_VETO_TYPE
         {
             Ok,
-            TypeUnknown,
+            TypeUnknown = Ok,
             LegacyDevice,
             PendingClose,
             WindowsApp,
@@ -191,7 +191,7 @@ namespace UsbBlocker.HardwareLayer
             uint ulFlags,
             IntPtr hMachine);
 
-        [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        [DllImport("setupapi.dll", CharSet = CharSet.Ansi, SetLastError = true)]
         internal static extern int CM_Locate_DevNodeA(ref int pdnDevInst, String pDeviceID, int ulFlags);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]

@@ -129,10 +129,12 @@ namespace UsbBlocker.HardwareLayer
             try
             {
                 string subPathService = @"SYSTEM\CurrentControlSet\Services\" + devService;
-                var devRegKeyService = Registry.LocalMachine.OpenSubKey(subPathService, true);
-                if (devRegKeyService == null) return;
+                using (var devRegKeyService = Registry.LocalMachine.OpenSubKey(subPathService, true))
+                {
+                    if (devRegKeyService == null) return;
 
-                devRegKeyService.SetValue("Start", (int)state);
+                    devRegKeyService.SetValue("Start", (int)state);
+                }
             }
             catch (Exception e)
             {

@@ -38,7 +38,7 @@ namespace UsbBlocker.HardwareLayer
         public const uint SPDRP_CAPABILITIES = 0x0000000F; // Capabilities (R-only) 
 
         public const int CM_PROB_DEVICE_NOT_THERE = 24;
-        public const int CM_PROB_REGISTRY = 13;
+        public const int CM_PROB_REGISTRY = 0x13;
 
         /// <summary>
         /// Bit in the devnode status flags that says the problem value is valid.
