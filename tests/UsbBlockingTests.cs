@@ -122,25 +122,20 @@ namespace SbaTests
             }
         }
 
+        /// <summary>
+        /// The plugin is not started here: Mono's runtime can abort at exit while a named-pipe
+        /// listener has been opened in this process.
+        /// </summary>
         [Fact]
-        public void AStoppedPluginUnconfiguresAndStartsBlockingAgain()
+        public void AStoppedPluginUnconfiguresAndBlocksAgain()
         {
-            var plugin = new UsbBlockServicePlugin();
-            plugin.Start(false);
-            plugin.Stop();
+            Assert.Equal((int)ErrorCodes.Success, _service.Usb.SetPolicy(_token, new UsbPolicy { Storage = true }));
+            new UsbBlockServicePlugin().Stop();
 
-            plugin.Unconfigure(_token);
+            new UsbBlockServicePlugin().Unconfigure(_token);
             Assert.True(_service.Usb.GetPolicy().None);
 
-            plugin.Start(false);
-            try
-            {
-                PlugStorageInUnderStoragePolicy();
-            }
-            finally
-            {
-                plugin.Stop();
-            }
+            PlugStorageInUnderStoragePolicy();
         }
 
         [Fact]
