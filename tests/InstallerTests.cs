@@ -72,7 +72,7 @@ namespace SbaTests
         [Fact]
         public void CompanionInstallsTheUpdateManagerThenTheApplicationAndLogsBoth()
         {
-            Assert.Equal(0, Run("003_CompanionInstaller", "RenraRel.exe", "-log"));
+            Assert.Equal(0, Run("Companion_Installer", "RenraRel.exe", "-log"));
 
             Assert.Equal(new[] { "IUM.msi", "Sba4.msi" }, Installed());
             string log = Log("SBACompanionTemp");
@@ -86,7 +86,7 @@ namespace SbaTests
         {
             Record("Sba4.msi");
 
-            Assert.Equal(1603 & 0xFF, Run("003_CompanionInstaller", "RenraRel.exe", "-silent"));
+            Assert.Equal(1603 & 0xFF, Run("Companion_Installer", "RenraRel.exe", "-silent"));
 
             Assert.Equal(new[] { "Sba4.msi" }, Installed());
             Assert.False(Directory.Exists(Path.Combine(_temp, "SBACompanionTemp")));
@@ -97,7 +97,7 @@ namespace SbaTests
         {
             Record("IUM.msi");
 
-            Assert.Equal(1603 & 0xFF, Run("003_CompanionInstaller", "RenraRel.exe", "-log"));
+            Assert.Equal(1603 & 0xFF, Run("Companion_Installer", "RenraRel.exe", "-log"));
 
             Assert.Equal(new[] { "IUM.msi" }, Installed());
             Assert.DoesNotContain("Installing SBA 4.0", Log("SBACompanionTemp"));
@@ -106,17 +106,17 @@ namespace SbaTests
         [Fact]
         public void CompanionWithNoIumInstallsOnlyTheApplicationAndRefusesUnknownFlags()
         {
-            Assert.Equal(Error, Run("003_CompanionInstaller", "RenraRel.exe", "-silent -unknown"));
+            Assert.Equal(Error, Run("Companion_Installer", "RenraRel.exe", "-silent -unknown"));
             Assert.Empty(Installed());
 
-            Assert.Equal(0, Run("003_CompanionInstaller", "RenraRel.exe", "-NOIUM"));
+            Assert.Equal(0, Run("Companion_Installer", "RenraRel.exe", "-NOIUM"));
             Assert.Equal(new[] { "Sba4.msi" }, Installed());
         }
 
         [Fact]
         public void OemInstallerRunsTheEmbeddedCompanionWithTheFlagsItPassesOn()
         {
-            Assert.Equal(0, Run("004_OEMInstaller", "EldaRia.exe", "-silent -log"));
+            Assert.Equal(0, Run("OEM_Installer", "EldaRia.exe", "-silent -log"));
 
             Assert.Equal(new[] { "IUM.msi", "Sba4.msi" }, Installed());
             Assert.Contains("SBA 4.0 Installation Returned Code: 0", Log("SBATemp"));
@@ -126,10 +126,10 @@ namespace SbaTests
         [Fact]
         public void OemInstallerRunsThe31SetupFirstAndThenTheApplicationWithoutTheUpdateManager()
         {
-            Assert.Equal(Error, Run("004_OEMInstaller", "EldaRia.exe", "-3.1 -noium"));
+            Assert.Equal(Error, Run("OEM_Installer", "EldaRia.exe", "-3.1 -noium"));
             Assert.Empty(Installed());
 
-            Assert.Equal(0, Run("004_OEMInstaller", "EldaRia.exe", "-3.1 -silent"));
+            Assert.Equal(0, Run("OEM_Installer", "EldaRia.exe", "-3.1 -silent"));
 
             Assert.Equal(new[] { "Sba3_1", "Sba4.msi" }, Installed());
             Assert.Contains("-s", File.ReadAllText(Path.Combine(_state, "Sba3_1")));
@@ -141,14 +141,14 @@ namespace SbaTests
             Record("Sba4.msi");
             // Program Files is the empty path under Mono, so the 3.1 uninstaller is looked up
             // under the installer's working folder.
-            string installed = Path.Combine(Repository.Output("004_OEMInstaller"), "Intel");
+            string installed = Path.Combine(Repository.Output("OEM_Installer"), "Intel");
             string uninstaller = Path.Combine(installed, "Intel(R) Small Business Advantage", "uninstall", "Setup.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(uninstaller));
             File.WriteAllText(uninstaller, "#!/bin/sh\nrm \"$STUB_MSI_STATE/Sba3_1\"\n");
             Process.Start("chmod", "+x \"" + uninstaller + "\"").WaitForExit();
             try
             {
-                Assert.Equal(1603 & 0xFF, Run("004_OEMInstaller", "EldaRia.exe", "-3.1 -silent"));
+                Assert.Equal(1603 & 0xFF, Run("OEM_Installer", "EldaRia.exe", "-3.1 -silent"));
 
                 Assert.Equal(new[] { "Sba4.msi" }, Installed());
             }

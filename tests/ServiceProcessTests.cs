@@ -27,7 +27,7 @@ namespace SbaTests
         {
             var lines = new BlockingCollection<string>();
             var seen = new List<string>();
-            string executable = Path.Combine(Repository.Output("001_SbaServiceCore"), "SbaServiceCore.exe");
+            string executable = Path.Combine(Repository.Output("SbaServiceCore"), "SbaServiceCore.exe");
             Process service = Repository.StartMono(executable, "-lang de-DE", lines);
             try
             {
