@@ -46,8 +46,7 @@ namespace UsbBlocker
         {
             // ReceiveTimeout is raised to 24 hours so an idle notification channel is not dropped
             // after the WCF default of 10 minutes.
-            NetNamedPipeBinding namedPipeBinding = new NetNamedPipeBinding { ReceiveTimeout = new TimeSpan(24, 0, 0) };
-            return namedPipeBinding;
+            return new NetNamedPipeBinding { ReceiveTimeout = new TimeSpan(24, 0, 0) };
         }
     }
 }

@@ -78,26 +78,26 @@ namespace UsbBlocker
 
         public static ServiceHost CreateServiceHost(bool setupForTesting)
         {
-            var tcpBinding = UsbBlockingConsts.GetBinding();
-            var tcpEndpointUri = new Uri("net.pipe://localhost/Sba/UsbBlocking/UsbBlocking");
+            var binding = UsbBlockingConsts.GetBinding();
+            var endpointUri = new Uri(UsbBlockingConsts.WcfEndPoint);
             var serviceHost = new ServiceHost(GetInstance(setupForTesting));
-            serviceHost.AddServiceEndpoint(typeof(IUsbBlocking), tcpBinding, tcpEndpointUri);
+            serviceHost.AddServiceEndpoint(typeof(IUsbBlocking), binding, endpointUri);
             return serviceHost;
         }
 
         public static ServiceHost CreateServiceNotificationHost(bool setupForTesting)
         {
-            var tcpBinding = DeviceBlockedNotificationConsts.GetBinding();
-            var tcpEndpointUri = new Uri("net.pipe://localhost/Sba/UsbBlocking/DeviceBlockedNotification");
+            var binding = DeviceBlockedNotificationConsts.GetBinding();
+            var endpointUri = new Uri(DeviceBlockedNotificationConsts.WcfEndPoint);
             var serviceHost = new ServiceHost(GetInstance(setupForTesting));
-            serviceHost.AddServiceEndpoint(typeof(IDeviceBlockedNotificationContract), tcpBinding, tcpEndpointUri);
+            serviceHost.AddServiceEndpoint(typeof(IDeviceBlockedNotificationContract), binding, endpointUri);
             return serviceHost;
         }
 
         public static ServiceHost CreateWebServiceHost(bool setupForTesting)
         {  
             var binding = UsbBlockingWebConsts.GetBinding();
-            var endpointUri = new Uri("http://localhost:8089/Sba/UsbBlocking/UsbBlocking");
+            var endpointUri = new Uri(UsbBlockingWebConsts.WcfEndPoint);
             var serviceHost = new ServiceHost(GetInstance(setupForTesting));
             var endpoint = serviceHost.AddServiceEndpoint(typeof(IUsbBlocking), binding, endpointUri);
             endpoint.Behaviors.Add(new WebHttpBehavior());
@@ -131,8 +131,8 @@ namespace UsbBlocker
         }
 
         /// <summary>
-        /// Returns the login check's code, or -5 when the login is valid but the policy change was
-        /// refused.
+        /// Returns the login check's code, or InvalidInput when the login is valid but the policy
+        /// change was refused.
         /// </summary>
         public int SetPolicy(string loginToken, UsbPolicy newPolicy)
         {
@@ -141,7 +141,7 @@ namespace UsbBlocker
             {
                 if (!_usbProcessing.SetPolicy(newPolicy))
                 {
-                    return -5;
+                    return (int)Consts.ErrorCodes.InvalidInput;
                 }
             }
             return (int)returnCode;
@@ -169,7 +169,7 @@ namespace UsbBlocker
             {
                 if (!_usbProcessing.AllowOnce(deviceId))
                 {
-                    return -5;
+                    return (int)Consts.ErrorCodes.InvalidInput;
                 }
             }
             return (int) returnCode;
@@ -182,7 +182,7 @@ namespace UsbBlocker
             {
                 if (!_usbProcessing.AllowAlways(deviceId))
                 {
-                    return -5;
+                    return (int)Consts.ErrorCodes.InvalidInput;
                 }
             }
             return (int) returnCode;

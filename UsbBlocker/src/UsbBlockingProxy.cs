@@ -25,7 +25,7 @@ namespace UsbBlocker
         {
             _channelFactory = new DuplexChannelFactory<IDeviceBlockedNotificationContract>(new InstanceContext(callback),
                 DeviceBlockedNotificationConsts.GetBinding(),
-                new EndpointAddress("net.pipe://localhost/Sba/UsbBlocking/DeviceBlockedNotification"));
+                new EndpointAddress(DeviceBlockedNotificationConsts.WcfEndPoint));
             // Connects at once, so the callback starts receiving blocked-device notifications as
             // soon as the proxy is built.
             CreateChannel();
@@ -42,7 +42,7 @@ namespace UsbBlocker
                 // Each call opens its own channel and closes it after the reply, so a failed call
                 // leaves no faulted channel behind.
                 proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(),
-                                                                new EndpointAddress("net.pipe://localhost/Sba/UsbBlocking/UsbBlocking"));
+                                                                new EndpointAddress(UsbBlockingConsts.WcfEndPoint));
                 var result = proxy.GetDevices();
                 ((ICommunicationObject)proxy).Close();
                 return result;
@@ -63,7 +63,7 @@ namespace UsbBlocker
             IUsbBlocking proxy = null;
             try
             {
-                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress("net.pipe://localhost/Sba/UsbBlocking/UsbBlocking"));
+                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress(UsbBlockingConsts.WcfEndPoint));
                 var result = proxy.GetPolicy();
                 ((ICommunicationObject)proxy).Close();
                 
@@ -81,7 +81,7 @@ namespace UsbBlocker
             IUsbBlocking proxy = null;
             try
             {
-                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress("net.pipe://localhost/Sba/UsbBlocking/UsbBlocking"));
+                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress(UsbBlockingConsts.WcfEndPoint));
                 var result = proxy.SetPolicy(loginToken, newPolicy);
                 ((ICommunicationObject)proxy).Close();
 
@@ -99,7 +99,7 @@ namespace UsbBlocker
             IUsbBlocking proxy = null;
             try
             {
-                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress("net.pipe://localhost/Sba/UsbBlocking/UsbBlocking"));
+                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress(UsbBlockingConsts.WcfEndPoint));
                 var result = proxy.IsSearchForDriversUpdatesEnabled();
                 ((ICommunicationObject)proxy).Close();
 
@@ -117,7 +117,7 @@ namespace UsbBlocker
             IUsbBlocking proxy = null;
             try
             {
-                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress("net.pipe://localhost/Sba/UsbBlocking/UsbBlocking"));
+                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress(UsbBlockingConsts.WcfEndPoint));
                 var result = proxy.DisableSearchForDriversUpdates(loginToken);
                 ((ICommunicationObject)proxy).Close();
 
@@ -135,7 +135,7 @@ namespace UsbBlocker
             IUsbBlocking proxy = null;
             try
             {
-                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress("net.pipe://localhost/Sba/UsbBlocking/UsbBlocking"));
+                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress(UsbBlockingConsts.WcfEndPoint));
                 var result = proxy.AllowUsbOnce(loginToken, deviceId);
                 ((ICommunicationObject)proxy).Close();
                 
@@ -153,7 +153,7 @@ namespace UsbBlocker
             IUsbBlocking proxy = null;
             try
             {
-                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress("net.pipe://localhost/Sba/UsbBlocking/UsbBlocking"));
+                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress(UsbBlockingConsts.WcfEndPoint));
                 var result = proxy.AllowUsbAlways(loginToken, deviceId);
                 ((ICommunicationObject)proxy).Close();
                 
@@ -171,7 +171,7 @@ namespace UsbBlocker
             IUsbBlocking proxy = null;
             try
             {
-                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress("net.pipe://localhost/Sba/UsbBlocking/UsbBlocking"));
+                proxy = ChannelFactory<IUsbBlocking>.CreateChannel(UsbBlockingConsts.GetBinding(), new EndpointAddress(UsbBlockingConsts.WcfEndPoint));
                 var result = proxy.Reset(loginToken);
                 ((ICommunicationObject)proxy).Close();
 

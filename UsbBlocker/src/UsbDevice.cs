@@ -14,11 +14,11 @@ namespace UsbBlocker
         {
         }
 
-        public UsbDevice(string deviceName, string deviceInstanceId, UsbInstanceInfoData.DeviceClassId determiniedId)
+        public UsbDevice(string deviceName, string deviceInstanceId, UsbInstanceInfoData.DeviceClassId determinedId)
         {
             DeviceName = deviceName;
             DeviceInstanceId = deviceInstanceId;
-            DeterminedId = determiniedId;
+            DeterminedId = determinedId;
         }
 
         [DataMemberAttribute]

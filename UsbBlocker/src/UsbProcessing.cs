@@ -103,7 +103,7 @@ namespace UsbBlocker
             }
 
             StartUsbMonitoring();
-            ScanUsbDevcies();
+            ScanUsbDevices();
         }
 
         public void StopUsbBlocker()
@@ -127,7 +127,7 @@ namespace UsbBlocker
                 _usbBlockingData.ConnectedWhiteList = new List<UsbDevice>();
                 ApplyNewPolicy(new UsbPolicy());
                 SaveData();
-                ScanUsbDevcies();
+                ScanUsbDevices();
             }
         }
 
@@ -164,7 +164,7 @@ namespace UsbBlocker
                 ApplyNewPolicy(newPolicy);
                 UpdateConnectedWhiteList();
                 SaveData();
-                ScanUsbDevcies();
+                ScanUsbDevices();
             }
 
             return true;
@@ -293,7 +293,7 @@ namespace UsbBlocker
                 if (newDeviceConnected)
                 {
                     // Scan is necessary to detect any devices that were plugged in prior to the event being signaled
-                    ScanUsbDevcies();
+                    ScanUsbDevices();
                 }
             }
         }
@@ -302,7 +302,7 @@ namespace UsbBlocker
         /// The scan runs on its own thread and outlives the caller's lock, so it takes
         /// _criticalSectionBlock itself once the caller has let it go.
         /// </summary>
-        private void ScanUsbDevcies()
+        private void ScanUsbDevices()
         {
             try
             {
@@ -311,7 +311,7 @@ namespace UsbBlocker
             }
             catch (Exception ex)
             {
-                Logger.WriteDebug("Error starting ScanUsbDevcies thread", ex);
+                Logger.WriteDebug("Error starting ScanUsbDevices thread", ex);
             }
         }
 
@@ -327,7 +327,7 @@ namespace UsbBlocker
                 {
                     foreach (UsbInstanceInfoData device in scannedDevices.Devices)
                     {
-                        DispostionUsbDevice(device, false);
+                        DispositionUsbDevice(device, false);
                     }
                 }
                 _serviceStateHandler.ChangeDevicesServicesState(_usbBlockingData.Policy);
@@ -335,7 +335,7 @@ namespace UsbBlocker
             }
         }
 
-        private void DispostionUsbDevice(UsbInstanceInfoData device, bool alertBlockedDevice)
+        private void DispositionUsbDevice(UsbInstanceInfoData device, bool alertBlockedDevice)
         {
             // The device that an allow call is currently handling is skipped.
             if (_allowedDeviceInProgressDeviceId == device.Device.DeviceInstanceId)
@@ -496,9 +496,9 @@ namespace UsbBlocker
         // are enabled and their service is stopped again.
         private void EnableDeviceServiceBlockedByPolicy(UsbInstanceInfoData device)
         {
-            // Status 0 or 13 counts as configured here; any other status with a policy-blocked
-            // service causes the device to be enabled again.
-            bool isConfigured = device.Status == 0 || device.Status == 13;
+            // Status 0 or CR_NO_SUCH_DEVNODE counts as configured here; any other status with a
+            // policy-blocked service causes the device to be enabled again.
+            bool isConfigured = device.Status == 0 || device.Status == WinConstants.CR_NO_SUCH_DEVNODE;
 
             bool blockedByPolicy = ServiceStateHandler.DeviceServiceIsBlockedByPolicy(_usbBlockingData.Policy, device);
 
@@ -546,7 +546,7 @@ namespace UsbBlocker
                 UsbInstanceInfoData device = scannedDevices.FindDevice(deviceId);
                 if (device != null)
                 {
-                    DispostionUsbDevice(device, true);
+                    DispositionUsbDevice(device, true);
                 }
             }
         }
@@ -555,7 +555,7 @@ namespace UsbBlocker
         {
             // Every caller holds _criticalSectionBlock, so the data cannot change while it is
             // serialized.
-            string serializedData = SbaCommon.Serializer.SerializeXmlElement(_usbBlockingData);
+            string serializedData = Serializer.SerializeXmlElement(_usbBlockingData);
 
             _serviceDataFile.Save(ServiceDataElementName, serializedData);
         }

@@ -340,7 +340,7 @@ namespace UsbBlocker.HardwareLayer
             }
 
             // DIGCF_ALLCLASSES is used without DIGCF_PRESENT, so devices that are not currently
-            // attached are included too; their status then comes out as 13.
+            // attached are included too; their status then comes out as CR_NO_SUCH_DEVNODE.
             var usbDev = NativeMethods.SetupDiGetClassDevs(IntPtr.Zero, deviceClass, IntPtr.Zero,
                 WinConstants.DIGCF_ALLCLASSES);
 
@@ -398,9 +398,7 @@ namespace UsbBlocker.HardwareLayer
             var s = UnicodeEncodingInstance.GetString(buffer);
             // The description is split at the first NUL, so the registry string terminator and
             // anything after it are dropped.
-            var deviceNameUl = Regex.Split(s, "\0")[0];
-
-            return deviceNameUl;
+            return Regex.Split(s, "\0")[0];
         }
 
         /// <summary>
@@ -461,7 +459,7 @@ namespace UsbBlocker.HardwareLayer
 
         /// <summary>
         /// Returns the devnode problem code, or 0 when there is no problem; a missing devnode is
-        /// reported as 13, which GetOnlyConnectedDevices treats as not connected.
+        /// reported as CR_NO_SUCH_DEVNODE, which GetOnlyConnectedDevices treats as not connected.
         /// </summary>
         static uint GetDeviceProbNum(NativeMethods.SP_DEVINFO_DATA devInfoData)
         {
@@ -476,7 +474,7 @@ namespace UsbBlocker.HardwareLayer
                             : 0;
             }
             return res == WinConstants.CR_NO_SUCH_DEVNODE
-                        ? 13u : 0;
+                        ? WinConstants.CR_NO_SUCH_DEVNODE : 0;
         }
 
         /// <summary>

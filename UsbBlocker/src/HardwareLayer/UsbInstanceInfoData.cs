@@ -30,12 +30,12 @@ namespace UsbBlocker.HardwareLayer
             Status = status;
         }
 
-        public UsbInstanceInfoData(IntPtr deviceInfoSetHandle, object devInfoData, uint status, UsbDevice devcie)
+        public UsbInstanceInfoData(IntPtr deviceInfoSetHandle, object devInfoData, uint status, UsbDevice device)
         {
             DeviceInfoSetHandle = deviceInfoSetHandle;
             DevInfoData = devInfoData;
             Status = status;
-            Device = devcie;
+            Device = device;
         }
 
         /// <summary>
@@ -142,61 +142,61 @@ namespace UsbBlocker.HardwareLayer
             {
                 return DeviceClassId.IrdaClsid;
             }
-            // From here on the numeric USB class codes map onto the matching DeviceClassId values;
-            // 0xe0, 0xef and 0xfe go to the wireless, misc and IrDA classes.
-            if (classId == 8)
+            // From here on the numeric USB class codes map onto the DeviceClassId of the same value,
+            // except that Comm2 goes to Comm1.
+            if (classId == (int)DeviceClassId.DiskClsid)
             {
                 return DeviceClassId.DiskClsid;
             }
-            if (classId == 1)
+            if (classId == (int)DeviceClassId.AudioClsid)
             {
                 return DeviceClassId.AudioClsid;
             }
-            if (classId == 5)
+            if (classId == (int)DeviceClassId.GameClsid)
             {
                 return DeviceClassId.GameClsid;
             }
-            if (classId == 3)
+            if (classId == (int)DeviceClassId.HidClsid)
             {
                 return DeviceClassId.HidClsid;
             }
-            if (classId == 2 || classId == 10)
+            if (classId == (int)DeviceClassId.Comm1Clsid || classId == (int)DeviceClassId.Comm2Clsid)
             {
                 return DeviceClassId.Comm1Clsid;
             }
-            if (classId == 6)
+            if (classId == (int)DeviceClassId.ImageClsid)
             {
                 return DeviceClassId.ImageClsid;
             }
-            if (classId == 7)
+            if (classId == (int)DeviceClassId.PrinterClsid)
             {
                 return DeviceClassId.PrinterClsid;
             }
-            if (classId == 11)
+            if (classId == (int)DeviceClassId.SmartcardClsid)
             {
                 return DeviceClassId.SmartcardClsid;
             }
-            if (classId == 13)
+            if (classId == (int)DeviceClassId.ContentSecurityClsid)
             {
                 return DeviceClassId.ContentSecurityClsid;
             }
-            if (classId == 14)
+            if (classId == (int)DeviceClassId.VideoClsid)
             {
                 return DeviceClassId.VideoClsid;
             }
-            if (classId == 15)
+            if (classId == (int)DeviceClassId.HealthClsid)
             {
                 return DeviceClassId.HealthClsid;
             }
-            if (classId == 0xe0)
+            if (classId == (int)DeviceClassId.WirelessClsid)
             {
                 return DeviceClassId.WirelessClsid;
             }
-            if (classId == 0xef)
+            if (classId == (int)DeviceClassId.MiscClsid)
             {
                 return DeviceClassId.MiscClsid;
             }
-            if (classId == 0xfe)
+            if (classId == (int)DeviceClassId.IrdaClsid)
             {
                 return DeviceClassId.IrdaClsid;
             }

@@ -29,31 +29,31 @@ namespace UsbBlocker.HardwareLayer
 
         public void AddGameDevices(IEnumerable<UsbInstanceInfoData> devices)
         {
-            var usbInstanceInfoDatas = devices.ToList();
-            if (usbInstanceInfoDatas.Count > 0)
+            var scannedDevices = devices.ToList();
+            if (scannedDevices.Count > 0)
             {
                 // All devices from one scan share a single set handle, so the first entry's handle
                 // stands for the whole set.
-                _gameDeviceHandle = usbInstanceInfoDatas[0].DeviceInfoSetHandle;
+                _gameDeviceHandle = scannedDevices[0].DeviceInfoSetHandle;
             }
 
-            foreach (var devcInfo in usbInstanceInfoDatas.Where(device => !DeviceShouldBeIgnored(device)))
+            foreach (var deviceInfo in scannedDevices.Where(device => !DeviceShouldBeIgnored(device)))
             {
-                _devices.Add(devcInfo);
+                _devices.Add(deviceInfo);
             }
         }
 
         public void AddUsbDevices(IEnumerable<UsbInstanceInfoData> devices)
         {
-            var usbInstanceInfoDatas = devices.ToList();
-            if (usbInstanceInfoDatas.Count > 0)
+            var scannedDevices = devices.ToList();
+            if (scannedDevices.Count > 0)
             {
-                _usbDeviceHandle = usbInstanceInfoDatas[0].DeviceInfoSetHandle;
+                _usbDeviceHandle = scannedDevices[0].DeviceInfoSetHandle;
             }
 
-            foreach (var devcInfo in usbInstanceInfoDatas.Where(device => !DeviceShouldBeIgnored(device)))
+            foreach (var deviceInfo in scannedDevices.Where(device => !DeviceShouldBeIgnored(device)))
             {
-                _devices.Add(devcInfo);
+                _devices.Add(deviceInfo);
             }
         }
 
@@ -64,12 +64,13 @@ namespace UsbBlocker.HardwareLayer
 
         public IEnumerable<UsbDevice> GetOnlyConnectedDevices()
         {
-            // 13 is the value GetDeviceProbNum reports for devices whose devnode no longer exists.
-            var usbInstanceInfoData =
-                Devices.Where(device => device.Status != 13u)
+            // CR_NO_SUCH_DEVNODE is the value GetDeviceProbNum reports for devices whose devnode no
+            // longer exists.
+            var connectedDevices =
+                Devices.Where(device => device.Status != WinConstants.CR_NO_SUCH_DEVNODE)
                     .ToList();
             return
-                usbInstanceInfoData.Select(usbInstanceInfoData1 => usbInstanceInfoData1.Device);
+                connectedDevices.Select(device => device.Device);
         }
 
         static bool DeviceShouldBeIgnored(UsbInstanceInfoData deviceInstance)

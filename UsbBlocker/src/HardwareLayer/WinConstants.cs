@@ -64,6 +64,6 @@ namespace UsbBlocker.HardwareLayer
         /// </summary>
         public const long INVALID_HANDLE_VALUE = -1;
 
-        public static int CR_NO_SUCH_DEVNODE = 13;
+        public const uint CR_NO_SUCH_DEVNODE = 13;
     }
 }
