@@ -72,7 +72,7 @@ namespace Intel.Services.Security.Helpers
 
                             if(!policySettingsValid)
                             {
-                                throw new PasswordPolicyEnforcerException("Password policy values validation failed.");
+                                throw new PasswordPolicyEnforcerException(UserMessages._passwordPolicyValuesValidationFailedMessage);
                             }
 
                             _currentPolicySet = new PasswordPolicySet(
@@ -150,12 +150,12 @@ namespace Intel.Services.Security.Helpers
 
             if(password == null || password.Length == 0)
             {
-                throw new PasswordPolicyEnforcerException("Input validation failed.", new ArgumentNullException("password"));
+                throw new PasswordPolicyEnforcerException(UserMessages._inputValidationFailedMessage, new ArgumentNullException("password"));
             }
 
             if(userName == null || userName.Length == 0)
             {
-                throw new PasswordPolicyEnforcerException("Input validation failed.", new ArgumentNullException("userName"));
+                throw new PasswordPolicyEnforcerException(UserMessages._inputValidationFailedMessage, new ArgumentNullException("userName"));
             }
 
             try
@@ -203,8 +203,7 @@ namespace Intel.Services.Security.Helpers
                 throw new PasswordPolicyEnforcerException("PasswordPolicyEnforcer not initialized. Please initialize before proceeding.");
             }
 
-            Tuple<bool, string> ClientPasswordValidationCode = new Tuple<bool,string>(false,string.Empty);
-            return ClientPasswordValidationCode; 
+            return new Tuple<bool, string>(false, string.Empty);
         }
 
         /// <summary>
@@ -320,7 +319,7 @@ namespace Intel.Services.Security.Helpers
             {
                 // Passes unless the rule is on and a 0x20 space byte is present. Tabs and other
                 // whitespace are not checked.
-                return (_currentPolicySet.PasswordPolicyDisallowSpaces == true && hasSpaces) ? false : true;
+                return !(_currentPolicySet.PasswordPolicyDisallowSpaces && hasSpaces);
             }
         }
 

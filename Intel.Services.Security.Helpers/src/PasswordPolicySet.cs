@@ -38,7 +38,7 @@ namespace Intel.Services.Security.Helpers
 
             if(!policySettingsValid)
             {
-                throw new PasswordPolicyEnforcerException("Password policy values validation failed.");
+                throw new PasswordPolicyEnforcerException(UserMessages._passwordPolicyValuesValidationFailedMessage);
             }
 
         }

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
 
-using Intel.Services.Security.Helpers;
-
 namespace Intel.Services.Security.Helpers
 {
     // Note: The design pattern used in this class is an implementation or variation of a monostate or
@@ -424,10 +422,7 @@ namespace Intel.Services.Security.Helpers
             // Use base64 to ensure we don't get into encoding issues...
 
             // Base64 encode the string
-            string base64;
-            base64 = Convert.ToBase64String(saltedHashedPasswordBytes);
-
-            return base64;
+            return Convert.ToBase64String(saltedHashedPasswordBytes);
         }
 
         /// <summary>
@@ -436,11 +431,7 @@ namespace Intel.Services.Security.Helpers
         /// </summary>
         private static Byte[] DecodePassword(String saltedHashedAndEncodedPassword)
         {
-            Byte[] saltedHashedAndEncodedPasswordBytes;
-
-            saltedHashedAndEncodedPasswordBytes = Convert.FromBase64String(saltedHashedAndEncodedPassword);
-            
-            return saltedHashedAndEncodedPasswordBytes;
+            return Convert.FromBase64String(saltedHashedAndEncodedPassword);
         }
 
         /// <summary>
@@ -685,8 +676,8 @@ namespace Intel.Services.Security.Helpers
     }
 
     /// <summary>
-    /// Message texts shared by PasswordProcessor; the inner ArgumentException carries the specific
-    /// reason.
+    /// Message texts shared by PasswordProcessor, PasswordPolicyEnforcer and PasswordPolicySet; the
+    /// inner exception carries the specific reason.
     /// </summary>
     sealed class UserMessages
     {

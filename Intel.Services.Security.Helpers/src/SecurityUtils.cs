@@ -6,9 +6,6 @@ using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Reflection;
 
-using Intel.Services.Security.Helpers;
-
-
 namespace Intel.Services.Security.Helpers
 {
     /// <summary>
