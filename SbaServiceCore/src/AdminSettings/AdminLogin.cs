@@ -211,7 +211,7 @@ namespace SbaServiceCore.AdminSettings
             }
             if (
                 securityQuestionAnswers.Any(
-                    question => !ValidateHash(question.AnswerHash) || !ValiateSecurityQuestionIndex(question.QuestionIndex)))
+                    question => !ValidateHash(question.AnswerHash) || !ValidateSecurityQuestionIndex(question.QuestionIndex)))
             {
                 return false;
             }
@@ -235,7 +235,7 @@ namespace SbaServiceCore.AdminSettings
                     (question, i) => !ReuseSecurityQuestionAnswer(_adminSettingsData.SecurityQuestions[i], question)).
                     Any(
                         question =>
-                            !ValidateHash(question.AnswerHash) || !ValiateSecurityQuestionIndex(question.QuestionIndex)))
+                            !ValidateHash(question.AnswerHash) || !ValidateSecurityQuestionIndex(question.QuestionIndex)))
             {
                 return false;
             }
@@ -247,7 +247,7 @@ namespace SbaServiceCore.AdminSettings
             return hashParam != null && hashParam.Length == Sha256HashSize;
         }
 
-        private static bool ValiateSecurityQuestionIndex(int index)
+        private static bool ValidateSecurityQuestionIndex(int index)
         {
             return index <= SecurityQuestionMaxIndex && index >= 0;
         }

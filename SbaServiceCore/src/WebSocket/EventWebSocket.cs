@@ -15,14 +15,11 @@ namespace SbaServiceCore.WebSocket
         /// Lazy gives thread-safe creation of the single instance on first use.
         /// </summary>
         private static readonly Lazy<EventWebSocket> LazyInstance =
-            new Lazy<EventWebSocket>(() =>
-                {
-                    return new EventWebSocket();
-                });
+            new Lazy<EventWebSocket>(() => new EventWebSocket());
 
         public static EventWebSocket Instance
         {
-            get { return EventWebSocket.LazyInstance.Value; }
+            get { return LazyInstance.Value; }
         }
 
         private EventWebSocket() { }
