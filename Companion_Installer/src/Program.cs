@@ -241,9 +241,9 @@ namespace Companion_Installer {
                         if(updateManagerKey != null) {
                             // A missing key, a missing or empty IUM_Version, or any read error all
                             // count as not installed.
-                            var oemICCSBAVersion = (string)updateManagerKey.GetValue("IUM_Version", string.Empty);
+                            var iumVersion = (string)updateManagerKey.GetValue("IUM_Version", string.Empty);
                             //version will only be empty if IUM is not installed, otherwise it won't be null or empty.
-                            if(!string.IsNullOrEmpty(oemICCSBAVersion)) {
+                            if(!string.IsNullOrEmpty(iumVersion)) {
                                 isInstalled = true;
                             }
                         }

@@ -221,14 +221,14 @@ namespace OEM_Installer
         {     
             var exitCode = Install3_1();
             // If 3.1 failed, 4.0 is not attempted and nothing is rolled back.
-            if (0 != exitCode)
+            if (exitCode != Success)
             {
                 Console.WriteLine("SBA 3.1 failed to install; Exiting!");
                 return exitCode;
             }
 
             exitCode = Install4();
-            if (0 != exitCode)
+            if (exitCode != Success)
             {
                 Console.WriteLine("SBA 4.0 failed to install; Uninstalling SBA 3.1 then exiting!");
                 // A failed 4.0 install is answered by removing 3.1; the returned code stays the
