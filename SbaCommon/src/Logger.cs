@@ -160,8 +160,7 @@ namespace SbaCommon
         /// </summary>
         private static string GetLogMessage(string message, string caller, string sourceFilePath, int sourceLineNumber)
         {
-            string logMessage = message;
-            return logMessage;
+            return message;
         }
 
         [SuppressMessage("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode", Justification = "This is a public API method")]

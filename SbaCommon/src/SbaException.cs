@@ -12,9 +12,9 @@ namespace SbaCommon
         /// <summary>
         ///     Constructor for the SbaException object
         /// </summary>
-        /// <param name="messsage"> Message to accompany the exception.</param>
-        public SbaException(string messsage, [CallerMemberName] string memberName = "",
-            [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) : base(messsage)
+        /// <param name="message"> Message to accompany the exception.</param>
+        public SbaException(string message, [CallerMemberName] string memberName = "",
+            [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) : base(message)
         {
             // Every construction writes a log entry, so creating one logs even if it is never
             // thrown.
@@ -37,10 +37,10 @@ namespace SbaCommon
         /// <summary>
         ///     Constructor for the SbaException object
         /// </summary>
-        /// <param name="messsage"> Message to accompany the exception.</param>
+        /// <param name="message"> Message to accompany the exception.</param>
         /// <param name="innerException"> Inner exception associated with the event.</param>
-        public SbaException(string messsage, Exception innerException, [CallerMemberName] string memberName = "",
-            [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) : base(messsage, innerException)
+        public SbaException(string message, Exception innerException, [CallerMemberName] string memberName = "",
+            [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) : base(message, innerException)
         {
             // As in the overload above, the inner exception is what gets logged.
             Logger.WriteSbaException(innerException, memberName, sourceFilePath, sourceLineNumber);
