@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using SbaCommon.Localization;
+
 namespace SbaCommon
 {
     ///<summary>
@@ -24,10 +29,10 @@ namespace SbaCommon
 
         public const string RegistryRoot = @"SOFTWARE\Intel\SBA Next";
 
-        public static string SbaProgramDataFolder => System.IO.Path.Combine(
-                            System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),
-                            Localization.LocalizedUtils.GetMessage(Localization.NonLocalizedMessagesId.AppDataPath),
-                            Localization.LocalizedUtils.GetMessage(Localization.NonLocalizedMessagesId.ProgramDataFolderName));
+        public static string SbaProgramDataFolder => Path.Combine(
+                            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                            LocalizedUtils.GetMessage(NonLocalizedMessagesId.AppDataPath),
+                            LocalizedUtils.GetMessage(NonLocalizedMessagesId.ProgramDataFolderName));
 
         /// <summary>
         /// Builds one candidate data folder per sibling of the top folder under the drive root,
@@ -37,13 +42,13 @@ namespace SbaCommon
         {
             get
             {
-                var folders = new System.Collections.Generic.List<string>();
+                var folders = new List<string>();
 
-                string appData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+                string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
-                System.IO.DirectoryInfo currentAppDataFolderInfo = new System.IO.DirectoryInfo(appData);
+                DirectoryInfo currentAppDataFolderInfo = new DirectoryInfo(appData);
 
-                System.IO.DirectoryInfo upperAppFolder = currentAppDataFolderInfo;
+                DirectoryInfo upperAppFolder = currentAppDataFolderInfo;
                 // Climbs until the parent is the drive root, so currentAppDataFolderInfo ends as
                 // the first-level folder and upperAppFolder as the level just below it.
                 while (currentAppDataFolderInfo.Parent != null && currentAppDataFolderInfo.Parent.Name != currentAppDataFolderInfo.Root.Name)
@@ -56,16 +61,16 @@ namespace SbaCommon
                 // exception.
                 if (currentAppDataFolderInfo.Exists && upperAppFolder.Exists)
                 {
-                    var dirs = currentAppDataFolderInfo.GetDirectories("*", System.IO.SearchOption.TopDirectoryOnly);
+                    var dirs = currentAppDataFolderInfo.GetDirectories("*", SearchOption.TopDirectoryOnly);
                     foreach (var directoryInfo in dirs)
                     {
                         // Example: appData C:\Users\a\AppData\Roaming, upperAppFolder C:\Users\a,
                         // sibling C:\Users\b gives C:\Users\b\AppData\Roaming.
                         var parentFolder = directoryInfo.FullName + appData.Substring(upperAppFolder.FullName.Length);
 
-                        var programDataFolder = System.IO.Path.Combine(parentFolder,
-                            Localization.LocalizedUtils.GetMessage(Localization.NonLocalizedMessagesId.AppDataPath),
-                            Localization.LocalizedUtils.GetMessage(Localization.NonLocalizedMessagesId.ProgramDataFolderName));
+                        var programDataFolder = Path.Combine(parentFolder,
+                            LocalizedUtils.GetMessage(NonLocalizedMessagesId.AppDataPath),
+                            LocalizedUtils.GetMessage(NonLocalizedMessagesId.ProgramDataFolderName));
 
                         folders.Add(programDataFolder);
                     }

@@ -1,30 +1,35 @@
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Dispatcher;
+
 namespace SbaCommon
 {
-    public class CustomHeaderMessageInspector : System.ServiceModel.Dispatcher.IDispatchMessageInspector
+    public class CustomHeaderMessageInspector : IDispatchMessageInspector
     {
-        private readonly System.Collections.Generic.Dictionary<string, string> _requiredHeaders;
+        private readonly Dictionary<string, string> _requiredHeaders;
 
-        public CustomHeaderMessageInspector(System.Collections.Generic.Dictionary<string, string> headers)
+        public CustomHeaderMessageInspector(Dictionary<string, string> headers)
         {
             // A null map is replaced by an empty one so BeforeSendReply can always enumerate it.
-            this._requiredHeaders = headers ?? new System.Collections.Generic.Dictionary<string, string>();
+            _requiredHeaders = headers ?? new Dictionary<string, string>();
         }
 
         // not used yet
         public object AfterReceiveRequest(
-             ref System.ServiceModel.Channels.Message request,
-             System.ServiceModel.IClientChannel channel,
-             System.ServiceModel.InstanceContext instanceContext)
+             ref Message request,
+             IClientChannel channel,
+             InstanceContext instanceContext)
         {
             return null;
         }
 
-        public void BeforeSendReply(ref System.ServiceModel.Channels.Message reply, object correlationState)
+        public void BeforeSendReply(ref Message reply, object correlationState)
         {
             // The cast yields null for replies without an HTTP response property, and the
             // null-conditional call then skips every header.
-            System.ServiceModel.Channels.HttpResponseMessageProperty httpResponseProperty = reply.Properties[System.ServiceModel.Channels.HttpResponseMessageProperty.Name] as
-                                                                                System.ServiceModel.Channels.HttpResponseMessageProperty;
+            HttpResponseMessageProperty httpResponseProperty =
+                reply.Properties[HttpResponseMessageProperty.Name] as HttpResponseMessageProperty;
             foreach (var kvp in _requiredHeaders)
             {
                 httpResponseProperty?.Headers.Add(kvp.Key, kvp.Value);

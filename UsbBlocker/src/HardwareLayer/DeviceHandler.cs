@@ -56,7 +56,7 @@ namespace UsbBlocker.HardwareLayer
                 }
                 finally
                 {
-                    if (item != null) ((IDisposable)item).Dispose();
+                    if (item != null) item.Dispose();
                 }
             }
 
