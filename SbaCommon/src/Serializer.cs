@@ -226,8 +226,8 @@ namespace SbaCommon
                 {
                     // Uses the static type T, not the runtime type, so derived types must be known
                     // to the contract.
-                    var seralizer = new DataContractJsonSerializer(typeof(T));
-                    seralizer.WriteObject(serializedMemStream, input);
+                    var serializer = new DataContractJsonSerializer(typeof(T));
+                    serializer.WriteObject(serializedMemStream, input);
                     // The stream is rewound because WriteObject leaves the position at the end,
                     // and reading would return an empty string.
                     serializedMemStream.Position = 0;

@@ -25,7 +25,7 @@ namespace UsbBlocker
         private static UsbBlocking _usbBlocking;
 
         [System.ComponentModel.Composition.Import(typeof(IDeviceHandler))]
-        private IDeviceHandler _hardwarelayer;
+        private IDeviceHandler _hardwareLayer;
 
         private UsbProcessing _usbProcessing;
 
@@ -36,13 +36,13 @@ namespace UsbBlocker
         {
             // The MEF import is applied only after construction, so inside the constructor it is
             // still null here and the concrete handler is always used.
-            if (_hardwarelayer == null)
-                _hardwarelayer = new DeviceHandler();
+            if (_hardwareLayer == null)
+                _hardwareLayer = new DeviceHandler();
 
             IServiceStateHandler serviceStateHandler = new ServiceStateHandler();
             ServiceDataFile serviceDataFile = ServiceDataFile.Instance;
             EventWebSocket webSocket = EventWebSocket.Instance;
-            _usbProcessing = new UsbProcessing(serviceDataFile, _hardwarelayer, serviceStateHandler, webSocket);
+            _usbProcessing = new UsbProcessing(serviceDataFile, _hardwareLayer, serviceStateHandler, webSocket);
             // Blocked-device events reach connected notification clients only through this
             // subscription.
             _usbProcessing.DeviceBlockedEvent += OnDeviceBlocked;

@@ -215,7 +215,7 @@ namespace UsbBlocker
         private void CreateChannel()
         {
             _channel = _channelFactory.CreateChannel();
-            ((ICommunicationObject)_channel).Faulted += HelloComplexProxyFaulted;
+            ((ICommunicationObject)_channel).Faulted += OnChannelFaulted;
             _channel.Connect();
         }
 
@@ -223,7 +223,7 @@ namespace UsbBlocker
         /// Replaces a faulted notification channel with a new connected one; if reconnecting
         /// fails, it is logged and the new channel is left faulted, with no further retry.
         /// </summary>
-        private void HelloComplexProxyFaulted(object sender, EventArgs e)
+        private void OnChannelFaulted(object sender, EventArgs e)
         {
             lock (_channelLock)
             {

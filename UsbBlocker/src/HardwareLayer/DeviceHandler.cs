@@ -437,17 +437,17 @@ namespace UsbBlocker.HardwareLayer
         /// </summary>
         static T GetDeviceProperty<T>(IntPtr deviceInfoSet, ref NativeMethods.SP_DEVINFO_DATA deviceInfoData, uint deviceProperty, Func<byte[], T> manipulationMethod)
         {
-            uint proptType;
+            uint propertyType;
             uint lPropertyBufferSize;
 
             // Get the length of the devicebuffer to store the data in
             NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref deviceInfoData, deviceProperty,
-                out proptType, null, 0, out lPropertyBufferSize);
+                out propertyType, null, 0, out lPropertyBufferSize);
 
             // Store the device properties in the given buffer
             var propertyBuffer = new byte[lPropertyBufferSize];
             NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref deviceInfoData, deviceProperty,
-                out proptType, propertyBuffer, lPropertyBufferSize, out lPropertyBufferSize);
+                out propertyType, propertyBuffer, lPropertyBufferSize, out lPropertyBufferSize);
 
             // Copy each found property to a buffer in the device info datastructure
             var buffer = new byte[lPropertyBufferSize];
