@@ -7,7 +7,7 @@ namespace UsbBlocker
     /// Identity is DeviceInstanceId alone, so name and class changes do not create a second entry
     /// in hash sets.
     /// </summary>
-    [DataContractAttribute]
+    [DataContract]
     public class UsbDevice
     {
         public UsbDevice()
@@ -21,13 +21,13 @@ namespace UsbBlocker
             DeterminedId = determinedId;
         }
 
-        [DataMemberAttribute]
+        [DataMember]
         public string DeviceName { get; set; }
 
-        [DataMemberAttribute]
+        [DataMember]
         public string DeviceInstanceId { get; set; }
 
-        [DataMemberAttribute]
+        [DataMember]
         public UsbInstanceInfoData.DeviceClassId DeterminedId { get; set; }
 
         /// <summary>

@@ -3,7 +3,7 @@ using UsbBlocker.HardwareLayer;
 
 namespace UsbBlocker
 {
-    [DataContractAttribute]
+    [DataContract]
     public class UsbPolicy
     {
         public UsbPolicy()
@@ -19,19 +19,19 @@ namespace UsbBlocker
             Other = policy.Other;
         }
 
-        [DataMemberAttribute]
+        [DataMember]
         public bool AudioVideo { get; set; }
 
-        [DataMemberAttribute]
+        [DataMember]
         public bool Entertainment { get; set; }
 
-        [DataMemberAttribute]
+        [DataMember]
         public bool Storage { get; set; }
 
-        [DataMemberAttribute]
+        [DataMember]
         public bool Office { get; set; }
 
-        [DataMemberAttribute]
+        [DataMember]
         public bool Other { get; set; }
 
         /// <summary>

@@ -70,8 +70,8 @@ namespace UsbBlocker
             {
                 // A missing or unreadable element falls back to default data, so the service
                 // starts even when nothing was stored.
-                string e = _serviceDataFile.Load(ServiceDataElementName);
-                _usbBlockingData = Serializer.DeserializeXmlElement<UsbBlockingData>(e);
+                string loadedString = _serviceDataFile.Load(ServiceDataElementName);
+                _usbBlockingData = Serializer.DeserializeXmlElement<UsbBlockingData>(loadedString);
             }
             catch (Exception ex)
             {

@@ -10,7 +10,7 @@ namespace SbaServiceCore.PlatformDetection
     [StructLayout(LayoutKind.Sequential)]
     public struct CpuInfo
     {
-        [MarshalAsAttribute(UnmanagedType.U2)]
+        [MarshalAs(UnmanagedType.U2)]
         public UInt16 Architecture;
         public Int32 NumCpus;
         /// <summary>
